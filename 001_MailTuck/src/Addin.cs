@@ -138,6 +138,6 @@ namespace MailTuck {
         public long created;
         public string[] originals = new string[0];
         public List<NativeMove> moves = new List<NativeMove>();
-        public object message;
+        [System.Web.Script.Serialization.ScriptIgnore] public object message;
     }
 }

@@ -12,7 +12,7 @@ namespace MailTuck
 {
     internal static class UpdateProgram
     {
-        private const string Origin = "https://mailtuck-updates.example";
+        private static readonly string Origin = Environment.GetEnvironmentVariable("MAILTUCK_UPDATE_ORIGIN") ?? "https://mailtuck-updates.example";
 
         private static string Read(string url, string target, int limit)
         {
