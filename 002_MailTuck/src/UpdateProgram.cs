@@ -100,6 +100,7 @@ namespace MailTuck
                             if (!string.Equals(BitConverter.ToString(digest.ComputeHash(stream)).Replace("-", ""),
                                 hash, StringComparison.OrdinalIgnoreCase))
                             {
+                                stream.Close();
                                 File.Delete(setup);
                                 throw new IOException("Update integrity check failed.");
                             }
