@@ -35,9 +35,9 @@ namespace MailTuck {
             MailItem mail = null;
             try {
                 var inspector = window as Inspector; var explorer = window as Explorer;
-                if (inspector != null) mail = ((_Inspector)inspector).CurrentItem as MailItem;
-                else if (explorer != null) { Selection sel = ((_Explorer)explorer).Selection; try { if (sel.Count == 1) mail = sel[1] as MailItem; } finally { NativeStore.Release(sel); } }
-                if (mail != null && ((_MailItem)mail).Sent) { replyBindings[window] = new ReplyBinding(mail); mail = null; }
+                if (inspector != null) mail = inspector.CurrentItem as MailItem;
+                else if (explorer != null) { Selection sel = explorer.Selection; try { if (sel.Count == 1) mail = sel[1] as MailItem; } finally { NativeStore.Release(sel); } }
+                if (mail != null && mail.Sent) { replyBindings[window] = new ReplyBinding(mail); mail = null; }
             } finally { NativeStore.Release(mail); }
         }
 

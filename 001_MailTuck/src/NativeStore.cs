@@ -34,7 +34,7 @@ namespace MailTuck {
                 case "folders": return Folders();
                 case "state": return State(window);
                 case "file": return FileIn(app.Session.GetFolderFromID(Text(args, "folderId")), window);
-                case "goto": ((_Explorer)(window as Explorer ?? app.ActiveExplorer())).CurrentFolder = app.Session.GetFolderFromID(Text(args, "folderId")); return true;
+                case "goto": (window as Explorer ?? app.ActiveExplorer()).CurrentFolder = app.Session.GetFolderFromID(Text(args, "folderId")); return true;
                 case "undo": return Undo(jobs.First(j => j.id == Text(args, "jobId")));
                 case "settings":
                     if (bool.Parse(Text(args, "updates"))) File.Delete(Disabled); else { Directory.CreateDirectory(Path.GetDirectoryName(Disabled)); File.WriteAllText(Disabled, ""); }
@@ -60,12 +60,12 @@ namespace MailTuck {
             Selection selection = ((_Explorer)window).Selection;
             try { return selection.OfType<MailItem>().ToList(); } finally { Release(selection); }
         }
-        static MailItem Unsent(object window) => window is Inspector ? Mail(window).FirstOrDefault(mail => !((_MailItem)mail).Sent) : null;
+        static MailItem Unsent(object window) => window is Inspector ? Mail(window).FirstOrDefault(mail => !mail.Sent) : null;
         NativeJob Waiting(MailItem mail) => jobs.FirstOrDefault(j => j.state == "waiting" && Addin.SameWindow(j.message, mail));
         Dictionary<string, object> State(object window) {
             MailItem compose = Unsent(window);
             string status = Path.Combine(DirectoryPath, "updates", "status.txt");
-            return new Dictionary<string, object> { { "selection", Mail(window).Select(m => ((_MailItem)m).Subject).ToArray() }, { "compose", compose != null }, { "destination", Waiting(compose)?.folderId }, { "jobs", jobs }, { "updates", !File.Exists(Disabled) }, { "status", File.Exists(status) ? File.ReadAllText(status) : "" } };
+            return new Dictionary<string, object> { { "selection", Mail(window).Select(m => m.Subject).ToArray() }, { "compose", compose != null }, { "destination", Waiting(compose)?.folderId }, { "jobs", jobs }, { "updates", !File.Exists(Disabled) }, { "status", File.Exists(status) ? File.ReadAllText(status) : "" } };
         }
         NativeJob FileIn(MAPIFolder folder, object window) {
             MailItem compose = Unsent(window);
@@ -73,7 +73,7 @@ namespace MailTuck {
             if (mail.Count == 0) throw new InvalidOperationException("Select a message first.");
             NativeJob job = Waiting(compose);
             if (job == null) jobs.Insert(0, job = new NativeJob { message = compose, created = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() });
-            job.subject = string.Join("; ", mail.Select(m => ((_MailItem)m).Subject)); job.folderId = folder.EntryID;
+            job.subject = string.Join("; ", mail.Select(m => m.Subject)); job.folderId = folder.EntryID;
             // A message being written is filed when its sent copy arrives, with the mail that it answers.
             if (compose == null) Run(job, mail); else { job.originals = new[] { Property(compose, "MailTuckOriginal") }.Where(id => id != null).ToArray(); Save(); }
             return job;
@@ -105,8 +105,8 @@ namespace MailTuck {
             NativeJob job = Waiting(mail);
             if (job == null) return;
             app.Session.GetFolderFromID(job.folderId);
-            ((_MailItem)mail).PropertyAccessor.SetProperty(Schema + "MailTuckJob", job.id);
-            job.sentFolder = Watch(((_MailItem)mail).SaveSentMessageFolder);
+            mail.PropertyAccessor.SetProperty(Schema + "MailTuckJob", job.id);
+            job.sentFolder = Watch(mail.SaveSentMessageFolder);
             Save();
         }
         string Watch(MAPIFolder folder) {
@@ -123,9 +123,9 @@ namespace MailTuck {
             } catch (Exception e) { Addin.Log(e); }
         }
         void Save() { Directory.CreateDirectory(DirectoryPath); File.WriteAllText(Path.Combine(DirectoryPath, "jobs.json"), json.Serialize(jobs)); }
-        static string Property(MailItem mail, string name) { try { return (string)((_MailItem)mail).PropertyAccessor.GetProperty(Schema + name); } catch (COMException) { return null; } }
+        static string Property(MailItem mail, string name) { try { return (string)mail.PropertyAccessor.GetProperty(Schema + name); } catch (COMException) { return null; } }
 
-        internal static void LinkReply(MailItem original, MailItem reply) => ((_MailItem)reply).PropertyAccessor.SetProperty(Schema + "MailTuckOriginal", ((_MailItem)original).EntryID);
+        internal static void LinkReply(MailItem original, MailItem reply) => reply.PropertyAccessor.SetProperty(Schema + "MailTuckOriginal", original.EntryID);
         internal static void Release(object item) { if (item != null && Marshal.IsComObject(item)) Marshal.ReleaseComObject(item); }
         internal static string Text(Dictionary<string, object> values, string key) => values != null && values.TryGetValue(key, out object value) ? value?.ToString() : null;
     }

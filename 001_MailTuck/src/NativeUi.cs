@@ -82,8 +82,7 @@ namespace MailTuck
                         var raw = e.WebMessageAsJson;
                         // Parsing runs off the interface thread with its own serializer, so the
                         // shared json field is only touched on the interface thread.
-                        var envelopeTask = Task.Run(()=> new JavaScriptSerializer{MaxJsonLength=104857600}.Deserialize<Dictionary<string,object>>(raw));
-                        var envelope = await envelopeTask;
+                        var envelope = await Task.Run(()=> new JavaScriptSerializer{MaxJsonLength=104857600}.Deserialize<Dictionary<string,object>>(raw));
                         id = NativeStore.Text(envelope,"id");
                         var method = NativeStore.Text(envelope,"method");
                         var args = envelope.ContainsKey("args") ? envelope["args"] as Dictionary<string,object> : null;
