@@ -19,7 +19,7 @@ static class Program {
 
     [STAThread]
     static void Main(string[] args) {
-        Assembly.LoadFrom(Path.GetFullPath(args.Length > 0 ? args[0] : "001_MailTuck/bin/MailTuck.Classic.dll"));
+        Assembly.LoadFrom(Path.GetFullPath(args.Length > 0 ? args[0] : "MailTuck.Classic/bin/MailTuck.Classic.dll"));
         addin = CTPFactory.Create("MailTuck.Classic");
         Invoke(addin, "OnConnection", app, 1, addin, new object[0]);
         ((ICustomTaskPaneConsumer)addin).CTPFactoryAvailable(factory);
